@@ -49,6 +49,8 @@ internal sealed class RtpAudioBuffer : IWaveProvider
             {
                 var ahead = (int)(timestamp + (uint)frame - play);
                 var slot = (head + ahead) % capacity;
+                // Frames already played or already held are left as they are.
+                var fresh = ahead >= 0 && !held[slot];
                 for (var channel = 0; channel < channels; channel++)
                 {
                     var sample = BinaryPrimitives.ReadInt16BigEndian(payload[((frame * channels + channel) * 2)..]);
@@ -56,10 +58,9 @@ internal sealed class RtpAudioBuffer : IWaveProvider
                     // Mono shows its one channel as both left and right.
                     if (channel == 0) peakLeft = Math.Max(peakLeft, level);
                     if (channel == Math.Min(1, channels - 1)) peakRight = Math.Max(peakRight, level);
-                    if (ahead >= 0 && !held[slot]) samples[slot * channels + channel] = sample;
+                    if (fresh) samples[slot * channels + channel] = sample;
                 }
-                if (ahead < 0 || held[slot]) continue;
-                held[slot] = true; stored++;
+                if (fresh) { held[slot] = true; stored++; }
             }
             if (stored == 0) { duplicate++; return false; }
             if ((int)(timestamp + (uint)frames - end) > 0) end = timestamp + (uint)frames;

@@ -103,12 +103,20 @@ public sealed class RuleTests
     public void PacerSendsInOrderOffTheCallersThreadAtItsPace()
     {
         var sent = new List<(byte Packet, int Thread, TimeSpan At)>();
+        // The first send waits until all are queued, so the queue never runs empty and restarts the schedule.
+        using var queued = new ManualResetEventSlim();
         var clock = Stopwatch.StartNew();
-        using var pacer = new PacketPacer(240, 48000, data => { lock (sent) sent.Add((data[0], Environment.CurrentManagedThreadId, clock.Elapsed)); });
+        using var pacer = new PacketPacer(240, 48000, data =>
+        {
+            queued.Wait();
+            lock (sent) sent.Add((data[0], Environment.CurrentManagedThreadId, clock.Elapsed));
+        });
         for (byte packet = 0; packet < 5; packet++) pacer.Enqueue([packet]);
+        queued.Set();
         Assert.True(SpinWait.SpinUntil(() => { lock (sent) return sent.Count == 5; }, 5000));
         Assert.Equal([0, 1, 2, 3, 4], sent.Select(item => item.Packet));
         Assert.DoesNotContain(Environment.CurrentManagedThreadId, sent.Select(item => item.Thread));
-        Assert.True(sent[4].At - sent[0].At >= TimeSpan.FromMilliseconds(20));
+        // The schedule starts after the clock, and the fifth packet is due 20 ms after it.
+        Assert.True(sent[4].At >= TimeSpan.FromMilliseconds(20));
     }
 }
