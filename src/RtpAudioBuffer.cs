@@ -7,7 +7,7 @@ internal readonly record struct BufferStatus(double Left, double Right, long Mis
 
 internal sealed class RtpAudioBuffer : IWaveProvider
 {
-    private readonly int channels, capacity, prebuffer;
+    private readonly int channels, frameBytes, capacity, prebuffer;
     private readonly short[] samples;
     private readonly bool[] held;
     private readonly object gate = new();
@@ -21,6 +21,7 @@ internal sealed class RtpAudioBuffer : IWaveProvider
     public RtpAudioBuffer(AudioFormat format)
     {
         channels = format.Channels;
+        frameBytes = format.FrameBytes;
         // One second of frames is held; playing waits for 50 ms of them.
         capacity = format.Rate;
         prebuffer = format.Rate / 20;
@@ -33,16 +34,17 @@ internal sealed class RtpAudioBuffer : IWaveProvider
 
     public bool Push(uint timestamp, ReadOnlySpan<byte> payload)
     {
-        var frames = payload.Length / (channels * 2);
+        var frames = payload.Length / frameBytes;
         lock (gate)
         {
             // Timestamps wrap at 2^32, so they are compared by their signed difference.
-            if (!started || (int)(timestamp + (uint)frames - play) > capacity)
+            var packetEnd = timestamp + (uint)frames;
+            if (!started || (int)(packetEnd - play) > capacity)
             {
                 Array.Clear(held);
                 started = true; playing = false; play = end = timestamp; head = 0;
             }
-            if ((int)(timestamp + (uint)frames - play) <= 0) { late++; return false; }
+            if ((int)(packetEnd - play) <= 0) { late++; return false; }
             var stored = 0;
             double peakLeft = 0, peakRight = 0;
             for (var frame = 0; frame < frames; frame++)
@@ -63,7 +65,7 @@ internal sealed class RtpAudioBuffer : IWaveProvider
                 if (fresh) { held[slot] = true; stored++; }
             }
             if (stored == 0) { duplicate++; return false; }
-            if ((int)(timestamp + (uint)frames - end) > 0) end = timestamp + (uint)frames;
+            if ((int)(packetEnd - end) > 0) end = packetEnd;
             left = peakLeft; right = peakRight;
             return true;
         }
@@ -76,7 +78,7 @@ internal sealed class RtpAudioBuffer : IWaveProvider
         Array.Clear(buffer, offset, count);
         lock (gate)
         {
-            for (var position = offset; position + channels * 2 <= offset + count; position += channels * 2)
+            for (var position = offset; position + frameBytes <= offset + count; position += frameBytes)
             {
                 // With nothing held ahead the stream has paused, and playing waits for the 50 ms again.
                 var ahead = (int)(end - play);
