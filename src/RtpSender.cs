@@ -76,9 +76,9 @@ internal sealed class RtpSender : IDisposable
             { DontFragment = true };
             lock (gate)
             {
-                // A resolution is discarded if the target was reconfigured or removed while DNS
-                // was pending.
-                if (!ReferenceEquals(target.Configuration, item) || cancellation.IsCancellationRequested)
+                // A resolution is discarded if the target's host, port or enabled state changed, or
+                // it was removed, while DNS was pending: both cancel it.
+                if (cancellation.IsCancellationRequested)
                 { replacement?.Dispose(); return; }
                 if (address is null) { target.Status = "Resolution failed"; target.Error = "No IPv4 address found."; return; }
                 target.Socket = replacement;
@@ -89,7 +89,7 @@ internal sealed class RtpSender : IDisposable
         catch (Exception ex) when (!cancellation.IsCancellationRequested)
         {
             lock (gate)
-                if (ReferenceEquals(target.Configuration, item)) { target.Status = "Resolution failed"; target.Error = ex.Message; }
+                if (!cancellation.IsCancellationRequested) { target.Status = "Resolution failed"; target.Error = ex.Message; }
         }
     }
 

@@ -97,4 +97,13 @@ public sealed class JobTests
         Assert.True(SpinWait.SpinUntil(() => sender.Snapshot(Id).Status == "Resolution failed", 5000));
         Assert.Equal("No IPv4 address found.", sender.Snapshot(Id).Error);
     }
+
+    [Fact]
+    public void ResolvesWhenReconfiguredUnchangedWhileResolving()
+    {
+        using var sender = new RtpSender(48000, 2);
+        sender.Configure([To("localhost", 5004)]);
+        sender.Configure([To("localhost", 5004, true)]);
+        Assert.True(SpinWait.SpinUntil(() => sender.Snapshot(Id).Status == "Ready", 5000));
+    }
 }
