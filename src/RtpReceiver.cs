@@ -80,22 +80,21 @@ internal sealed class RtpReceiver : IAsyncDisposable
                 var packet = await udp.ReceiveAsync(cancel.Token).ConfigureAwait(false);
                 // Drops packets that fail to parse, carry an unknown payload type, hold a partial
                 // frame, or hold more than a tenth of a second of frames (4800 at 48 kHz).
-                if (!RtpPacket.TryRead(packet.Buffer, out var rtp) || Decode(rtp.PayloadType) is not { } decodedFormat
-                    || rtp.Length % decodedFormat.FrameBytes != 0
-                    || rtp.Length / decodedFormat.FrameBytes > decodedFormat.Rate / 10)
+                if (!RtpPacket.TryRead(packet.Buffer, out var rtp) || Decode(rtp.PayloadType) is not { } format
+                    || rtp.Length % format.FrameBytes != 0
+                    || rtp.Length / format.FrameBytes > format.Rate / 10)
                 { lock (gate) { ignored++; } continue; }
                 var now = Environment.TickCount64;
                 // After 1.8 seconds without a valid packet, even the current stream is rebuilt
                 // with a fresh buffer.
-                var replacement = now - lastValid > 1800;
+                var silent = now - lastValid > 1800;
                 bool activeStream = Equals(endpoint, packet.RemoteEndPoint) && ssrc == rtp.Ssrc;
                 // A different stream replaces the active one only after the active one
                 // has been silent for 1.8 seconds.
-                if (!activeStream && endpoint is not null && !replacement) { lock (gate) { ignored++; } continue; }
-                var format = decodedFormat;
+                if (!activeStream && endpoint is not null && !silent) { lock (gate) { ignored++; } continue; }
                 // The output reads from the buffer, so it is disposed before the buffer is
                 // replaced and reopened below.
-                if (!activeStream || current != format || replacement)
+                if (!activeStream || current != format || silent)
                 {
                     output?.Dispose(); output = null;
                     endpoint = packet.RemoteEndPoint; ssrc = rtp.Ssrc; current = format;
@@ -109,9 +108,9 @@ internal sealed class RtpReceiver : IAsyncDisposable
                     }
                 }
                 lastValid = now;
-                var samples = buffer!.Push(rtp.Timestamp, packet.Buffer.AsSpan(rtp.Offset, rtp.Length));
+                var accepted = buffer!.Push(rtp.Timestamp, packet.Buffer.AsSpan(rtp.Offset, rtp.Length));
                 bool reportError;
-                lock (gate) { lastPacket = now; if (samples) received++; reportError = error is not null; }
+                lock (gate) { lastPacket = now; if (accepted) received++; reportError = error is not null; }
                 // Opening the output is retried at most once per second, both when it is missing
                 // and after its error callback fires.
                 if ((output is null || reportError) && now >= retryAt)
