@@ -147,9 +147,9 @@ internal sealed class RtpSender : IDisposable
                         for (var index = 0; index < framesPerPacket; index++)
                         {
                             var sample = data.AsSpan(12 + index * 2, 2);
-                            var destination = 12 + index * 4;
-                            sample.CopyTo(dualMonoPacket.AsSpan(destination, 2));
-                            sample.CopyTo(dualMonoPacket.AsSpan(destination + 2, 2));
+                            var offset = 12 + index * 4;
+                            sample.CopyTo(dualMonoPacket.AsSpan(offset, 2));
+                            sample.CopyTo(dualMonoPacket.AsSpan(offset + 2, 2));
                         }
                         dualMonoReady = true;
                     }
