@@ -8,7 +8,8 @@ namespace Galvonix.RtpCrossover;
 internal sealed class RtpSender : IDisposable
 {
     private readonly int channels, sampleRate, framesPerPacket;
-    private readonly byte[] packet, dualMonoPacket;
+    private readonly byte[] packet;
+    private readonly byte[]? dualMonoPacket;
     private readonly uint ssrc = RandomWord();
     private readonly PacketPacer pacer;
     private readonly object gate = new();
